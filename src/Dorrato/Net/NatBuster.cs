@@ -9,6 +9,7 @@ using System.Net.Sockets;
 using System.Threading;
 
 using Dorrato.Util;
+using Logger = Dorrato.Util.Logger;
 
 using System.Collections.Specialized;
 using System.Xml;

@@ -1,6 +1,7 @@
 using System;
 
 using Dorrato.Util;
+using Logger = Dorrato.Util.Logger;
 
 namespace Dorrato.Net
 {
