@@ -100,12 +100,11 @@ namespace CustomActionWin
 
         private void RegService()
         {
-            // binPath joins the install path and the file name directly, so "targ" must end in a
-            // path separator here; the other helpers add their own backslash. sc.exe expects a
-            // space after each "option=".
+            // binPath joins the install path and the file name with a backslash, as the other
+            // helpers do. sc.exe expects a space after each "option=".
             Process.Start("sc.exe",
                 string.Format(CultureInfo.InvariantCulture,
-                "create DorratoPocketService binPath= \"{0}DorratoPocketServiceWin.exe\" DisplayName= \"Dorrato Pocket Service\" start= auto", GetInstallPath()));
+                "create DorratoPocketService binPath= \"{0}\\DorratoPocketServiceWin.exe\" DisplayName= \"Dorrato Pocket Service\" start= auto", GetInstallPath()));
 
             // Process.Start does not wait for sc.exe, so each two-second pause gives the previous
             // command time to finish before the next one refers to the service.

@@ -186,6 +186,8 @@ namespace Dorrato.Net
             Socket socket = new Socket(AddressFamily.InterNetwork, SocketType.Dgram, ProtocolType.Udp);
             try
             {
+                // Mono sets SO_REUSEADDR on every socket; without it a port in use fails to bind.
+                socket.SetSocketOption(SocketOptionLevel.Socket, SocketOptionName.ReuseAddress, false);
                 socket.Bind(ToEndPoint(local));
                 socket.ReceiveTimeout = WAIT_MS;
                 return socket;

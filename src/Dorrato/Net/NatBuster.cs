@@ -61,9 +61,16 @@ namespace Dorrato.Net
 
                 Logger.Log.Info("regToStunServer: "+stun_server);
 
-                // A host name that does not resolve throws out of this method rather than moving
-                // on to the next server.
-                IPHostEntry host_info = Dns.GetHostByName(stun_server);
+                IPHostEntry host_info;
+                try
+                {
+                    host_info = Dns.GetHostByName(stun_server);
+                }
+                catch (SocketException)
+                {
+                    Logger.Log.Warn("regToStunServer: unable to resolve " + stun_server);
+                    continue;
+                }
                 IPAddress[] host_ips = host_info.AddressList;
 
                 Byte[] server_bytes = ASCIIEncoding.ASCII.GetBytes(host_ips[0].ToString() + "\x0");
@@ -216,22 +223,23 @@ namespace Dorrato.Net
 
 
         /// <summary>
-        /// Registers once for each host IP and ignores each result. It always returns true, even
-        /// for an empty list where nothing is sent.
+        /// Registers once for each host IP. Returns true when at least one registration was
+        /// accepted, false for an empty list or when every post failed.
         /// </summary>
         public bool regToIntroducer(String  access_id, String service_id, bool is_server,
                                     ArrayList host_ips, String udp_port,
                                     String  mapped_ip, String mapped_port, Int32 nat_type)
         {
+            bool registered = false;
             //loop all hosts ips
             for (Int32 i = 0; i < host_ips.Count; i++)
             {
                 String hostIp = (string)host_ips[i];
-                regToIntroducer(access_id, service_id, is_server, hostIp, udp_port,
+                registered |= regToIntroducer(access_id, service_id, is_server, hostIp, udp_port,
                                                 mapped_ip, mapped_port, nat_type);
             }
 
-            return true;
+            return registered;
         } //end of regToIntroducer
 
 

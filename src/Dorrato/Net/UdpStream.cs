@@ -227,7 +227,7 @@ namespace Dorrato.Net
 
             int packetSize = 1000;
 
-            byte[] dataArray = ms.GetBuffer();
+            byte[] dataArray = ms.ToArray();
 
             lock (write_lock)
             {

@@ -53,6 +53,7 @@ namespace Dorrato.Net
                 String notificationStatus = response.Headers["X-NotificationStatus"];
                 String subscriptionStatus = response.Headers["X-SubscriptionStatus"];
                 String deviceConnectionStatus = response.Headers["X-DeviceConnectionStatus"];
+                response.Close();
 
             }
             catch (Exception ex)
