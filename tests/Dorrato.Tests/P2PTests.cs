@@ -54,23 +54,23 @@ namespace Dorrato.Tests
         }
 
         [Fact]
-        public void PeersPunchThroughAndExchangeLines()
+        public async Task PeersPunchThroughAndExchangeLines()
         {
             int portA = FreeUdpPort(), portB = FreeUdpPort();
             UdpStream a = new UdpStream(), b = new UdpStream();
             Task<bool> startB = Task.Run(() => b.StartP2P(portB, "127.0.0.1", portA));
             Assert.True(a.StartP2P(portA, "127.0.0.1", portB));
-            Assert.True(startB.Result);
+            Assert.True(await startB);
 
             a.Write("first line\n");
             a.Write("second line\n");
             Assert.Equal("first line", b.ReadLine());
             Assert.Equal("second line", b.ReadLine());
-            Task.WaitAll(Task.Run(() => a.Close()), Task.Run(() => b.Close()));
+            await Task.WhenAll(Task.Run(() => a.Close()), Task.Run(() => b.Close()));
         }
 
         [Fact]
-        public void WriteDataSendsTheDataThenTheTrailerOnly()
+        public async Task WriteDataSendsTheDataThenTheTrailerOnly()
         {
             using (UdpClient peer = new UdpClient(new IPEndPoint(IPAddress.Loopback, 0)))
             {
@@ -81,7 +81,7 @@ namespace Dorrato.Tests
                 IPEndPoint from = null;
                 byte[] hello = peer.Receive(ref from);
                 peer.Send(hello, hello.Length, from);
-                Assert.True(start.Result);
+                Assert.True(await start);
 
                 byte[] data = Enumerable.Range(0, 300).Select(i => (byte)i).ToArray();
                 stream.WriteData(data);
