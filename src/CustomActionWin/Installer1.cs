@@ -365,18 +365,24 @@ namespace CustomActionWin
             // Zero sets none of the DRIVER_PACKAGE options declared above.
             int flags = 0;
 
-            // The buffer is sized to the marshalled layout of INSTALLERINFO and is freed once the
-            // call returns.
+            // The buffer is sized to the marshalled layout of INSTALLERINFO; its strings and the
+            // buffer are freed once the call returns or throws.
             IntPtr pDifInfo = Marshal.AllocHGlobal(Marshal.SizeOf(installerInfo));
             // false because the freshly allocated buffer holds no earlier structure whose strings
             // would need releasing.
             Marshal.StructureToPtr(installerInfo, pDifInfo, false);
             Boolean needReboot;
 
-            int iStatus = DriverPackageInstall(infFile, flags, pDifInfo, out  needReboot);
-
-
-            Marshal.FreeHGlobal(pDifInfo);
+            int iStatus;
+            try
+            {
+                iStatus = DriverPackageInstall(infFile, flags, pDifInfo, out  needReboot);
+            }
+            finally
+            {
+                Marshal.DestroyStructure(pDifInfo, typeof(DIFxAPI.INSTALLERINFO));
+                Marshal.FreeHGlobal(pDifInfo);
+            }
 
             return iStatus;
         }

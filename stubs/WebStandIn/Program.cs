@@ -1,6 +1,8 @@
 // Stand-in for the web services the library posts to (push relay, TCP relay, P2P introducer,
 // Windows Phone push service) and for Bonjour's download: one HttpListener that the callers reach
-// as their HTTP proxy (http_proxy), so the URLs in the code stay as they are.
+// as their HTTP proxy (http_proxy), so the URLs in the code stay as they are. The push relay's host
+// is reached directly (stubs/hosts, no_proxy): on port 80, and on 443 over HTTPS with the certificate
+// that stubs/run makes; the TCP relay takes a password over HTTPS only.
 // Usage: WebStandIn.exe PORT BONJOUR_SETUP_EXE
 using System;
 using System.Collections.Generic;
@@ -26,6 +28,8 @@ namespace WebStandIn
             bonjourSetup = args[1];
             HttpListener listener = new HttpListener();
             listener.Prefixes.Add("http://*:" + args[0] + "/");
+            listener.Prefixes.Add("http://*:80/");
+            listener.Prefixes.Add("https://*:443/");
             listener.Start();
             while (true)
             {
@@ -77,7 +81,8 @@ namespace WebStandIn
                     answer = Check(form, "device_id", "message");
                     break;
                 case "/Tcp/RegisterWS.aspx":
-                    answer = Check(form, "email", "password", "service_id", "ip", "port") ?? Numbers(form, "port");
+                    answer = request.IsSecureConnection ? Check(form, "email", "password", "service_id", "ip", "port") ?? Numbers(form, "port")
+                                                        : "Failed: the password needs HTTPS";
                     if (answer == null)
                         tcpRegistrations[form["email"] + "|" + form["service_id"]] = form;
                     break;

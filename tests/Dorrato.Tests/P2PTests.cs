@@ -70,7 +70,7 @@ namespace Dorrato.Tests
         }
 
         [Fact]
-        public async Task WriteDataSendsTheDataThenTheTrailerOnly()
+        public async Task RawPeerGetsOnlyTheWrittenDataAndItsSplitLineIsRead()
         {
             using (UdpClient peer = new UdpClient(new IPEndPoint(IPAddress.Loopback, 0)))
             {
@@ -91,6 +91,12 @@ namespace Dorrato.Tests
                     got = peer.Receive(ref from);
                 } while (got.SequenceEqual(hello));
                 Assert.Equal(data.Concat(Encoding.ASCII.GetBytes("TRAILER")), got);
+
+                foreach (string part in new[] { "HEA", "DERsplit ", "line\nTRAILER" })
+                {
+                    peer.Send(Encoding.ASCII.GetBytes(part), part.Length, from);
+                }
+                Assert.Equal("split line", stream.ReadLine());
             }
         }
 

@@ -39,6 +39,7 @@ namespace Dorrato.Tests
             {
                 Assert.True(sender.AddPushNotification("http://wp-push.example/channel/1", "PocketCam", "Toast " + i));
             }
+            Assert.True(sender.AddPushNotification("http://wp-push.example/channel/1", "PocketCam", "Door & window <1>"));
         }
 
         [Fact]

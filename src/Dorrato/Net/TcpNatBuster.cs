@@ -8,8 +8,8 @@ namespace Dorrato.Net
 {
     public class TcpNatBuster
     {
-        private const string DEF_INTRO_URL = "http://www.push-relay.example/Tcp/RegisterWS.aspx";
-        private const string DEF_MATCH_URL = "http://www.push-relay.example/Tcp/MatchWS.aspx";
+        private const string DEF_INTRO_URL = "https://www.push-relay.example/Tcp/RegisterWS.aspx";
+        private const string DEF_MATCH_URL = "https://www.push-relay.example/Tcp/MatchWS.aspx";
 
         public static bool Register(string email, string password, string service_id, string ip, string port)
         {

@@ -56,7 +56,11 @@ namespace Dorrato.Net
             IPAddress Ip;
 
             if (!System.Net.IPAddress.TryParse(peer_ip, out Ip))
+            {
+                udpSocket.Close();
+                udpSocket = null;
                 return false;
+            }
 
             clientEndPoint = new System.Net.IPEndPoint(Ip, peer_port);
 
@@ -116,7 +120,7 @@ namespace Dorrato.Net
             {
                 if (state == PARSING_STATE.Looking_For_Header)
                 {
-                    byte[] dataArray = ms.GetBuffer();
+                    byte[] dataArray = ms.ToArray();
                     String s = Encoding.ASCII.GetString(dataArray);
                     Log.Info("ReadLine " + s);
                     int posHeader = s.IndexOf(HEADER);
@@ -130,13 +134,14 @@ namespace Dorrato.Net
                     else
                     {
                         // discard
+                        int keep = Math.Min(HEADER.Length, dataArray.Length);
                         ms = new MemoryStream();
-                        ms.Write(dataArray, dataArray.Length - HEADER.Length, HEADER.Length);
+                        ms.Write(dataArray, dataArray.Length - keep, keep);
                     }
                 }
                 else if (state == PARSING_STATE.Looking_For_Content)
                 {
-                    byte[] dataArray = ms.GetBuffer();
+                    byte[] dataArray = ms.ToArray();
                     String s = Encoding.ASCII.GetString(dataArray);
                     int posContent = s.IndexOf('\n');
                     if (posContent > 0)
@@ -150,7 +155,7 @@ namespace Dorrato.Net
                 }
                 else if (state == PARSING_STATE.Looking_For_Trailer)
                 {
-                    byte[] dataArray = ms.GetBuffer();
+                    byte[] dataArray = ms.ToArray();
                     String s = Encoding.ASCII.GetString(dataArray);
                     int posTrailer = s.IndexOf(TRAILER);
                     if (posTrailer > 0)

@@ -2,6 +2,7 @@ using System;
 using System.Text;
 using System.Net;
 using System.IO;
+using System.Security;
 using Dorrato.Util.Logger;
 
 namespace Dorrato.Net
@@ -31,7 +32,7 @@ namespace Dorrato.Net
                        "</wp:Toast>" +
                     "</wp:Notification>";
 
-                string toastMessage = string.Format(xmlMessage, message1, message2);
+                string toastMessage = string.Format(xmlMessage, SecurityElement.Escape(message1), SecurityElement.Escape(message2));
 
                 HttpWebRequest request = (HttpWebRequest)WebRequest.Create(url);
 
