@@ -14,8 +14,9 @@ using Xunit;
 
 namespace Dorrato.Tests
 {
-    // Jobs J10-J12 through Installer1 as its host drives it, run among the stand-ins: sc.exe and
-    // netsh.exe on PATH, devcon in the install folder, each keeping what it was told in STUB_STATE.
+    // Commit, uninstall and the drivers through Installer1 as its host drives it, run among the
+    // stand-ins: sc.exe and netsh.exe on PATH, devcon in the install folder, each keeping what it
+    // was told in STUB_STATE.
     public class InstallerTests
     {
         private static readonly string tools = Path.Combine(Environment.GetEnvironmentVariable("STUB_DIR"), "tools");

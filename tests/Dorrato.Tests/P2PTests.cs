@@ -11,7 +11,8 @@ using Xunit;
 
 namespace Dorrato.Tests
 {
-    // Jobs J7-J9, run among the stand-ins: Debian's stund answers on 127.0.0.1 and 127.0.0.2.
+    // STUN mapping, local addresses and the UDP peer stream, run among the stand-ins: Debian's
+    // stund answers on 127.0.0.1 and 127.0.0.2.
     public class P2PTests
     {
         [Fact]

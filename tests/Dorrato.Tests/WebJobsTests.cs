@@ -7,8 +7,8 @@ using Xunit;
 
 namespace Dorrato.Tests
 {
-    // Jobs J1-J6, run among the stand-ins (stubs/run): the web stand-in is the push relay, the
-    // TCP relay, the introducer and the Windows Phone push service.
+    // Pushes, relay and introducer calls, run among the stand-ins (stubs/run): the web stand-in
+    // is the push relay, the TCP relay, the introducer and the Windows Phone push service.
     public class WebJobsTests
     {
         [Fact]
