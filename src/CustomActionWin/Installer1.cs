@@ -121,15 +121,15 @@ namespace CustomActionWin
         {
             if (VersionUtil.IsVistaSeries())
             {
-                DriverFormVista diver = new DriverFormVista();
-                diver.ShowDialog();
+                DriverFormVista driverForm = new DriverFormVista();
+                driverForm.ShowDialog();
             }
 
 
             if (VersionUtil.IsXPSeries())
             {
-                DriverFormXP diver = new DriverFormXP();
-                diver.ShowDialog();
+                DriverFormXP driverForm = new DriverFormXP();
+                driverForm.ShowDialog();
             }
 
             if (VersionUtil.IsWOW64Bit())
@@ -264,8 +264,8 @@ namespace CustomActionWin
             if (sc == null)
             {
                 //install Bonjour
-                BonjourDownloadBox diver = new BonjourDownloadBox(GetInstallPath());
-                diver.ShowDialog();
+                BonjourDownloadBox downloadBox = new BonjourDownloadBox(GetInstallPath());
+                downloadBox.ShowDialog();
             }
             else
             {

@@ -31,26 +31,26 @@ namespace DriverInstallLib
             // both branches.
             if (VersionUtil.IsWOW64Bit())
             {
-                String deconPath = String.Format(System.Globalization.CultureInfo.InvariantCulture,"{0}\\devcon64.exe", installDirPath);
+                String devconPath = String.Format(System.Globalization.CultureInfo.InvariantCulture,"{0}\\devcon64.exe", installDirPath);
 
                 String driverPath = String.Format(System.Globalization.CultureInfo.InvariantCulture,"{0}\\camsource64.inf", installDirPath);
                 // The inf path is quoted so a directory containing spaces stays one argument.
-                System.Diagnostics.Process.Start(deconPath, String.Format(System.Globalization.CultureInfo.InvariantCulture,"install \"{0}\" {1}", driverPath, "avshws"));
+                System.Diagnostics.Process.Start(devconPath, String.Format(System.Globalization.CultureInfo.InvariantCulture,"install \"{0}\" {1}", driverPath, "avshws"));
 
                 driverPath = String.Format(System.Globalization.CultureInfo.InvariantCulture,"{0}\\senaudio64.inf", installDirPath);
-                System.Diagnostics.Process.Start(deconPath, String.Format(System.Globalization.CultureInfo.InvariantCulture,"install \"{0}\" {1}", driverPath, "*PocketAudio"));
+                System.Diagnostics.Process.Start(devconPath, String.Format(System.Globalization.CultureInfo.InvariantCulture,"install \"{0}\" {1}", driverPath, "*PocketAudio"));
             }
             else
             {
-                String deconPath = String.Format(System.Globalization.CultureInfo.InvariantCulture,"{0}\\devcon.exe", installDirPath);
+                String devconPath = String.Format(System.Globalization.CultureInfo.InvariantCulture,"{0}\\devcon.exe", installDirPath);
                 String driverPath = String.Format(System.Globalization.CultureInfo.InvariantCulture,"{0}\\camsource.inf", installDirPath);
                 
-                System.Diagnostics.Process.Start(deconPath, 
+                System.Diagnostics.Process.Start(devconPath, 
                                                 String.Format(System.Globalization.CultureInfo.InvariantCulture,
                                                 "install \"{0}\" {1}", driverPath, "avshws"));
 
                 driverPath = String.Format(System.Globalization.CultureInfo.InvariantCulture,"{0}\\senaudio.inf", installDirPath);
-                System.Diagnostics.Process.Start(deconPath, 
+                System.Diagnostics.Process.Start(devconPath, 
                                                 String.Format(System.Globalization.CultureInfo.InvariantCulture, 
                                                 "install \"{0}\" {1}", driverPath, "*PocketAudio"));
             }
@@ -64,24 +64,24 @@ namespace DriverInstallLib
         {
             if (VersionUtil.IsWOW64Bit())
             {
-                String deconPath = String.Format(System.Globalization.CultureInfo.InvariantCulture,"{0}\\devcon64.exe", installDirPath);
+                String devconPath = String.Format(System.Globalization.CultureInfo.InvariantCulture,"{0}\\devcon64.exe", installDirPath);
 
                 String driverPath = String.Format(System.Globalization.CultureInfo.InvariantCulture, "{0}\\camsource64.inf", installDirPath);
                 // The remove command carries only the hardware ID, not an inf path.
-                System.Diagnostics.Process.Start(deconPath, String.Format(System.Globalization.CultureInfo.InvariantCulture, "remove {0}", "avshws"));
+                System.Diagnostics.Process.Start(devconPath, String.Format(System.Globalization.CultureInfo.InvariantCulture, "remove {0}", "avshws"));
 
                 driverPath = String.Format(System.Globalization.CultureInfo.InvariantCulture,"{0}\\senaudio64.inf", installDirPath);
-                System.Diagnostics.Process.Start(deconPath, String.Format(System.Globalization.CultureInfo.InvariantCulture, "remove {0}", "*PocketAudio"));
+                System.Diagnostics.Process.Start(devconPath, String.Format(System.Globalization.CultureInfo.InvariantCulture, "remove {0}", "*PocketAudio"));
             }
             else
             {
-                String deconPath = String.Format(System.Globalization.CultureInfo.InvariantCulture,"{0}\\devcon.exe", installDirPath);
+                String devconPath = String.Format(System.Globalization.CultureInfo.InvariantCulture,"{0}\\devcon.exe", installDirPath);
                 String driverPath = String.Format(System.Globalization.CultureInfo.InvariantCulture,"{0}\\camsource.inf", installDirPath);
 
-                System.Diagnostics.Process.Start(deconPath, String.Format(System.Globalization.CultureInfo.InvariantCulture, "remove {0}", "avshws"));
+                System.Diagnostics.Process.Start(devconPath, String.Format(System.Globalization.CultureInfo.InvariantCulture, "remove {0}", "avshws"));
 
                 driverPath = String.Format(System.Globalization.CultureInfo.InvariantCulture,"{0}\\senaudio.inf", installDirPath);
-                System.Diagnostics.Process.Start(deconPath, String.Format(System.Globalization.CultureInfo.InvariantCulture, "remove {0}", "*PocketAudio"));
+                System.Diagnostics.Process.Start(devconPath, String.Format(System.Globalization.CultureInfo.InvariantCulture, "remove {0}", "*PocketAudio"));
             }
         }
     } //end of class

@@ -14,9 +14,9 @@ namespace Dorrato.Net
         private Int32 m_PacketCount;
         private Int32 m_MaxPackets;
 
-        public PacketCount(Int32 i)
+        public PacketCount(Int32 maxPackets)
         {
-            m_MaxPackets = i;
+            m_MaxPackets = maxPackets;
             m_PacketCount = 0;
         }
 

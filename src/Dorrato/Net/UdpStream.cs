@@ -160,15 +160,15 @@ namespace Dorrato.Net
                     int posTrailer = s.IndexOf(TRAILER);
                     if (posTrailer > 0)
                     {
-                        byte[] dataArray1 = new byte[posTrailer];
+                        byte[] lineArray = new byte[posTrailer];
                         for (int i = 0; i < posTrailer; i++)
                         {
-                            dataArray1[i] = dataArray[i];
+                            lineArray[i] = dataArray[i];
                         }
-                        String s1 = Encoding.ASCII.GetString(dataArray1);
+                        String line = Encoding.ASCII.GetString(lineArray);
                         ms = new MemoryStream();
                         ms.Write(dataArray, posTrailer + TRAILER.Length, dataArray.Length - (posTrailer + TRAILER.Length));
-                        return s1;
+                        return line;
                     }
                 }
             }
@@ -209,14 +209,14 @@ namespace Dorrato.Net
 
         public void Write(String s)
         {
-            String h3 = HEADER + s + TRAILER;
+            String framed = HEADER + s + TRAILER;
             udpSocket.SendTimeout = 10000;
-            byte[] h3Array = Encoding.ASCII.GetBytes(h3);
+            byte[] framedArray = Encoding.ASCII.GetBytes(framed);
 
             lock (write_lock)
             {
-                Log.Info("Write: " + h3);
-                udpSocket.SendTo(h3Array, clientEndPoint);
+                Log.Info("Write: " + framed);
+                udpSocket.SendTo(framedArray, clientEndPoint);
             }
         }
 
