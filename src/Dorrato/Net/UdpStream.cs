@@ -71,7 +71,7 @@ namespace Dorrato.Net
             {
                 lock (write_lock)
                 {
-                    udpSocket.BeginSendTo(HelloArr, 0, HelloArr.Length, SocketFlags.None, clientEndPoint, new AsyncCallback(StartP2PCallback), (object)this);
+                    udpSocket.BeginSendTo(HelloArr, 0, HelloArr.Length, SocketFlags.None, clientEndPoint, new AsyncCallback(StartP2PCallback), this);
                 }
 
                 udpSocket.ReceiveTimeout = 1000;
@@ -83,16 +83,15 @@ namespace Dorrato.Net
 
                         lock (write_lock)
                         {
-                            udpSocket.BeginSendTo(HelloArr, 0, HelloArr.Length, SocketFlags.None, clientEndPoint, new AsyncCallback(StartP2PCallback), (object)this);
+                            udpSocket.BeginSendTo(HelloArr, 0, HelloArr.Length, SocketFlags.None, clientEndPoint, new AsyncCallback(StartP2PCallback), this);
                         }
                         
                         return true;
                     }
 
                 }
-                catch (SocketException se)
+                catch (SocketException)
                 {
-                    int e = se.ErrorCode;
                 }
             }
 
